@@ -94,7 +94,7 @@ public partial class App : Application
         services.AddSingleton<IClienteErp, SqlClienteErp>();
         services.AddSingleton<IEstadoActualizacionStore, EstadoActualizacionStore>();
         services.AddSingleton<IOrigenActualizacion>(
-            new VelopackGithubOrigen("https://github.com/usuario-ejemplo/fotos-objeto-releases", FeedActualizaciones.Token));
+            new VelopackGithubOrigen(FeedActualizaciones.RepoUrl, FeedActualizaciones.Token));
         services.AddSingleton<UpdateService>(sp => new UpdateService(
             sp.GetRequiredService<IOrigenActualizacion>(),
             sp.GetRequiredService<IEstadoActualizacionStore>(),

@@ -41,6 +41,6 @@ public sealed class VelopackGithubOrigen : IOrigenActualizacion
         // Without a prior search that found a release, there is nothing to download and it returns
         // without error.
         if (_pendiente == null) return;
-        await _mgr.DownloadUpdatesAsync(_pendiente, null, false, ct).ConfigureAwait(false);
+        await _mgr.DownloadUpdatesAsync(_pendiente, null, ct).ConfigureAwait(false);
     }
 }

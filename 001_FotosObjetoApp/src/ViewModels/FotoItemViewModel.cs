@@ -14,7 +14,7 @@ public sealed partial class FotoItemViewModel : ObservableObject
     private static readonly string[] Mes = { "Ene","Feb","Mar","Abr","May","Jun","Jul","Ago","Sep","Oct","Nov","Dic" };
 
     // Origen legible: onpremise = Servidor SQL, azure = En la nube.
-    public string Origen => Modelo.Origen != OrigenImagen.Azure ? "Servidor SQL" : "En la nube";
+    public string Origen => Modelo.Origen != OrigenImagen.UrlExterna ? "Servidor SQL" : "En la nube";
     /// <summary>
     /// Trim and TrimStart let ".PDF " and "pdf" map to the same colour.
     /// </summary>

@@ -324,7 +324,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Only internal photos that have a stored locator get a link. Every other photo returns
         // null, and the link is hidden.
-        if (foto.Origen != OrigenImagen.Interno || foto.UrlExterna is null)
+        if (foto.Origen != OrigenImagen.ServidorSql || foto.UrlExterna is null)
             return null;
         try
         {

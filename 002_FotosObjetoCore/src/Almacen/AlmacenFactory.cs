@@ -22,8 +22,8 @@ public static class AlmacenFactory
                         && !string.IsNullOrWhiteSpace(cfg.Http?.Token)
                 => new HttpAlmacenBlobs(http, cfg.Http.UrlSubida, cfg.Http.Token,
                         cfg.Http.UrlImagenes, cfg.Http.UrlDocumentos,
-                        prefijoProxyLectura: EsObrovan(tipoCliente) ? PrefijoProxyObrovan : null,
-                        respaldo: new SqlAlmacenBlobs(sqlStore)),
+                        prefijoProxy: EsObrovan(tipoCliente) ? PrefijoProxyObrovan : null,
+                        lectorSql: new SqlAlmacenBlobs(sqlStore)),
             "HTTP" => throw new AlmacenConfigException("Proveedor HTTP seleccionado, pero falta la URL de subida o el token.", null),
             _ => throw new AlmacenConfigException($"Proveedor de almacenamiento desconocido: '{cfg.Proveedor}'.", null),
         };

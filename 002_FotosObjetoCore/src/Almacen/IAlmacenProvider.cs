@@ -6,5 +6,5 @@ namespace FotosObjeto.Core.Almacen;
 public interface IAlmacenProvider
 {
     /// <summary>Devuelve el almacén activo.</summary>
-    Task<IAlmacenBlobs> ObtenerAsync(CancellationToken ct);
+    Task<IAlmacenBlobs> ObtenerAsync(CancellationToken ct = default);
 }

@@ -7,5 +7,5 @@ namespace FotosObjeto.Core.Auth;
 /// </summary>
 public interface IPermisos
 {
-    Task<bool> PuedeConfigurarFotosAsync(int usuario, CancellationToken ct);
+    Task<bool> PuedeConfigurarFotosAsync(int usuario, CancellationToken ct = default);
 }

@@ -4,6 +4,6 @@ namespace FotosObjeto.Core.Data;
 
 public interface IParametrosRepository
 {
-    Task<AlmacenConfig> LeerAsync(CancellationToken ct);
-    Task GuardarAsync(AlmacenConfig cfg, CancellationToken ct);
+    Task<AlmacenConfig> LeerAsync(CancellationToken ct = default);
+    Task GuardarAsync(AlmacenConfig cfg, CancellationToken ct = default);
 }

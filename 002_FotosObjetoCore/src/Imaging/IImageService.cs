@@ -7,5 +7,5 @@ public interface IImageService
     /// <summary>
     /// Devuelve la imagen de la foto lista para mostrar.
     /// </summary>
-    Task<byte[]> ObtenerImagenAsync(Foto foto, CancellationToken ct);
+    Task<byte[]> ObtenerImagenAsync(Foto foto, CancellationToken ct = default);
 }
