@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using FileServerStandIn;
 using FotosObjeto.Core.Config;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.SqlClient;
 using SqlServerStandIn;
 
 namespace FotosObjeto.Core.Tests;
@@ -11,6 +14,7 @@ namespace FotosObjeto.Core.Tests;
 /// </summary>
 public sealed class EntornoSql : IDisposable
 {
+    private readonly List<ServidorTds> _aparte = [];
     public ServidorTds Servidor { get; }
     public FileNotFoundException? SinTabla { get; }
     public IAppConfig Config { get; }
@@ -23,6 +27,14 @@ public sealed class EntornoSql : IDisposable
         Servidor = new ServidorTds(BaseDatos.DesdeSemilla(Path.Combine(AppContext.BaseDirectory, "semilla.json")));
         if (SinTabla?.FileName is { } tabla) TablaArranque.Escribir(tabla, Servidor.Direccion);
         Config = AppConfig.Cargar();
+    }
+
+    /// <summary>The program's connection string pointed at a stand-in of its own, with fresh data.</summary>
+    public IAppConfig Aparte()
+    {
+        var servidor = new ServidorTds(BaseDatos.DesdeSemilla(Path.Combine(AppContext.BaseDirectory, "semilla.json")));
+        _aparte.Add(servidor);
+        return new ConfigPrueba(new SqlConnectionStringBuilder(Config.ConnectionString) { DataSource = servidor.Direccion }.ConnectionString);
     }
 
     /// <summary>A configuration whose server is a local port where nothing listens.</summary>
@@ -38,7 +50,11 @@ public sealed class EntornoSql : IDisposable
         return puerto;
     }
 
-    public void Dispose() => Servidor.Dispose();
+    public void Dispose()
+    {
+        Servidor.Dispose();
+        _aparte.ForEach(s => s.Dispose());
+    }
 
     private sealed record ConfigPrueba(string ConnectionString) : IAppConfig
     {
@@ -48,5 +64,19 @@ public sealed class EntornoSql : IDisposable
     }
 }
 
+/// <summary>The file-server stand-in, started in this process.</summary>
+public sealed class EntornoArchivos : IAsyncLifetime
+{
+    public const string Token = "token-de-prueba";
+    private static readonly int Puerto = EntornoSql.PuertoLibre();
+    private readonly WebApplication _app = ServidorArchivos.Crear(Puerto, Token);
+
+    public string UrlSubida => ServidorArchivos.UrlSubida(Puerto);
+    public string UrlArchivos => ServidorArchivos.UrlArchivos(Puerto);
+
+    public Task InitializeAsync() => _app.StartAsync();
+    public async Task DisposeAsync() => await _app.DisposeAsync();
+}
+
 [CollectionDefinition("servidores")]
-public sealed class Servidores : ICollectionFixture<EntornoSql>;
+public sealed class Servidores : ICollectionFixture<EntornoSql>, ICollectionFixture<EntornoArchivos>;

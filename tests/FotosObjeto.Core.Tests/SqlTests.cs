@@ -141,7 +141,7 @@ public class SqlTests(EntornoSql entorno)
         Assert.True(await permisos.PuedeConfigurarFotosAsync(7));
         Assert.False(await permisos.PuedeConfigurarFotosAsync(8));
 
-        Assert.Equal("Obrovan", await new SqlClienteErp(entorno.Config).ObtenerTipoClienteAsync(default));
+        Assert.Equal("Mayorista", await new SqlClienteErp(entorno.Config).ObtenerTipoClienteAsync(default));
         Assert.Equal("", await new SqlClienteErp(EntornoSql.SinServidor()).ObtenerTipoClienteAsync(default));
     }
 
