@@ -14,7 +14,7 @@ public class ReglasCoreTests
     [Fact]
     public void LaunchArgs_lee_argumentos_o_el_txt_y_rechaza_lo_invalido()
     {
-        var txt = Path.Combine(CarpetaTemporal() + ".txt");
+        var txt = CarpetaTemporal() + ".txt";
         Assert.Equal(new LaunchArgs("INVART", 42, 7), LaunchArgs.Parse(new[] { "INVART", "42", "7" }, txt));
 
         File.WriteAllText(txt, "CLIENTES|15|3");
