@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using FileServerStandIn;
+using FotosObjeto.Core.Almacen;
 using FotosObjeto.Core.Config;
+using FotosObjeto.Core.Data;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.SqlClient;
 using SqlServerStandIn;
@@ -24,7 +26,7 @@ public sealed class EntornoSql : IDisposable
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("fotos-arranque-").FullName);
         try { AppConfig.Cargar(); }
         catch (FileNotFoundException e) { SinTabla = e; }
-        Servidor = new ServidorTds(BaseDatos.DesdeSemilla(Path.Combine(AppContext.BaseDirectory, "semilla.json")));
+        Servidor = NuevoServidor();
         if (SinTabla?.FileName is { } tabla) TablaArranque.Escribir(tabla, Servidor.Direccion);
         Config = AppConfig.Cargar();
     }
@@ -32,10 +34,17 @@ public sealed class EntornoSql : IDisposable
     /// <summary>The program's connection string pointed at a stand-in of its own, with fresh data.</summary>
     public IAppConfig Aparte()
     {
-        var servidor = new ServidorTds(BaseDatos.DesdeSemilla(Path.Combine(AppContext.BaseDirectory, "semilla.json")));
+        var servidor = NuevoServidor();
         _aparte.Add(servidor);
         return new ConfigPrueba(new SqlConnectionStringBuilder(Config.ConnectionString) { DataSource = servidor.Direccion }.ConnectionString);
     }
+
+    private static ServidorTds NuevoServidor() =>
+        new(BaseDatos.DesdeSemilla(Path.Combine(AppContext.BaseDirectory, "semilla.json")));
+
+    /// <summary>The SQL blob store as App.OnStartup wires it, for the given configuration.</summary>
+    public static IBlobSqlStore StoreDe(IAppConfig cfg) =>
+        new BlobSqlStore(new SqlFotoRepository(cfg), new SqlDocumentoRepository(cfg), cfg);
 
     /// <summary>A configuration whose server is a local port where nothing listens.</summary>
     public static IAppConfig SinServidor() =>

@@ -22,11 +22,8 @@ public class HttpTests(EntornoSql sql, EntornoArchivos archivos)
         },
     };
 
-    private static IBlobSqlStore StoreDe(IAppConfig cfg) =>
-        new BlobSqlStore(new SqlFotoRepository(cfg), new SqlDocumentoRepository(cfg), cfg);
-
     private IAlmacenBlobs Almacen(AlmacenConfig cfg, string? tipoCliente = null) =>
-        AlmacenFactory.Crear(cfg, Http, StoreDe(sql.Config), tipoCliente);
+        AlmacenFactory.Crear(cfg, Http, EntornoSql.StoreDe(sql.Config), tipoCliente);
 
     private static async Task<string> Subir(IAlmacenBlobs almacen, byte[] datos, string clave, string ubicacion)
     {
@@ -84,7 +81,7 @@ public class HttpTests(EntornoSql sql, EntornoArchivos archivos)
         IFotoRepository fotos = new SqlFotoRepository(sql.Config);
         var id = await fotos.GuardaFotoAsync("1", "INVART", 43, "jpg");
         var datos = new byte[] { 5, 5, 5 };
-        await StoreDe(sql.Config).GuardarBinarioAsync("imagenes", id, datos, default);
+        await EntornoSql.StoreDe(sql.Config).GuardarBinarioAsync("imagenes", id, datos, default);
 
         var almacen = Almacen(ConfigHttp());
         Assert.Equal(datos, await almacen.DescargarAsync($"sql:imagenes:{id}"));
@@ -97,7 +94,7 @@ public class HttpTests(EntornoSql sql, EntornoArchivos archivos)
         var cfg = sql.Aparte();
         IParametrosRepository pars = new SqlParametrosRepository(cfg);
         await pars.GuardarAsync(ConfigHttp());
-        IAlmacenProvider proveedor = new AlmacenProvider(pars, Http, StoreDe(cfg), new Auth.SqlClienteErp(cfg));
+        IAlmacenProvider proveedor = new AlmacenProvider(pars, Http, EntornoSql.StoreDe(cfg), new Auth.SqlClienteErp(cfg));
         IFotoRepository fotos = new SqlFotoRepository(cfg);
 
         var id = await fotos.GuardaFotoAsync("1", "CLIENTES", 15, "jpg");

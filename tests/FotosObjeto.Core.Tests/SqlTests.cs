@@ -18,7 +18,7 @@ public class SqlTests(EntornoSql entorno)
 
     private IFotoRepository Fotos => new SqlFotoRepository(entorno.Config);
     private IDocumentoRepository Documentos => new SqlDocumentoRepository(entorno.Config);
-    private BlobSqlStore Store => new(Fotos, Documentos, entorno.Config);
+    private IBlobSqlStore Store => EntornoSql.StoreDe(entorno.Config);
 
     private IAlmacenProvider Proveedor(IClienteErp? cliente = null) =>
         new AlmacenProvider(new SqlParametrosRepository(entorno.Config), Http, Store, cliente ?? new SqlClienteErp(entorno.Config));
@@ -130,8 +130,7 @@ public class SqlTests(EntornoSql entorno)
         Assert.Equal(1, cliente.Llamadas);
 
         Assert.True(await Store.ProbarAsync(default));
-        var sinServidor = EntornoSql.SinServidor();
-        Assert.False(await new BlobSqlStore(new SqlFotoRepository(sinServidor), new SqlDocumentoRepository(sinServidor), sinServidor).ProbarAsync(default));
+        Assert.False(await EntornoSql.StoreDe(EntornoSql.SinServidor()).ProbarAsync(default));
     }
 
     [Fact]
