@@ -82,6 +82,7 @@ public class SqlTests(EntornoSql entorno)
         await Fotos.BorraFotoAsync(idWebp);
         Assert.DoesNotContain(await Fotos.TraeFotosAsync(Tabla, Folio), f => f.Id == idWebp);
         Assert.Equal("Imágenes del Artículo Taladro Percutor", await Fotos.ConsultaOrigenAsync(Tabla, Folio));
+        Assert.Equal("Imágenes", await Fotos.ConsultaOrigenAsync(Tabla, 999));
     }
 
     [Fact]

@@ -60,9 +60,9 @@ public sealed class SqlFotoRepository : IFotoRepository
         cmd.Parameters.Add("@nFolio", SqlDbType.Int).Value = folio;
         await cn.OpenAsync(ct);
         var r = await cmd.ExecuteScalarAsync(ct);
-        // With no row or a NULL value, the origin defaults to "Imágenes"; any other result is
+        // With no row or a NULL value, the origin defaults to "Imágenes"; a text result is
         // trimmed.
-        return r?.ToString()?.Trim() ?? "Imágenes";
+        return (r as string)?.Trim() ?? "Imágenes";
     }
 
     public async Task<ParametrosImagenes> ConsultaParametrosAsync(CancellationToken ct)
