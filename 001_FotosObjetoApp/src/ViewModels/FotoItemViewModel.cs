@@ -38,14 +38,14 @@ public sealed partial class FotoItemViewModel : ObservableObject
 
     [ObservableProperty] private BitmapImage? _thumbnail;
 
-    [ObservableProperty] private bool _esPrincipal;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(PrincipalTexto))]
+    private bool _esPrincipal;
 
     // Tamaño del blob asociado (bytes); 0 mientras no se conoce.
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(TamanoTexto))]
     private long _tamano;
     /// <summary>
-    /// Computed from EsPrincipal without a change notification, so the bound text does not refresh
-    /// when EsPrincipal changes.
+    /// Computed from EsPrincipal, whose change notification also refreshes this text.
     /// </summary>
     public string PrincipalTexto => EsPrincipal ? "Sí" : "No";
     public string TamanoTexto => Tamano > 0 ? FormatoTamano(Tamano) : "—";
