@@ -118,6 +118,7 @@ public sealed partial class DocumentosViewModel : ObservableObject
         try
         {
             var store = await AlmacenAsync(default);
+            if (item != Seleccionado) return;
             // Any failure leaves UrlDocumento null, which makes CopiarUrl a no-op.
             UrlDocumento = store.UrlPreview(LocatorDe(item))?.ToString();
         }
@@ -132,7 +133,8 @@ public sealed partial class DocumentosViewModel : ObservableObject
             var locator = LocatorDe(item);
             var url = store.UrlPreview(locator);
             // A store that can give a URL is previewed directly; otherwise the bytes go to a temp
-            // file that the preview loads.
+            // file that the preview loads. A selection made meanwhile wins over this one.
+            if (item != Seleccionado) return;
             if (url != null)
             {
                 PreviewUrl = url;
@@ -145,6 +147,7 @@ public sealed partial class DocumentosViewModel : ObservableObject
             // overwrites the same temp file.
             var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"doc_{item.Id}.{item.Modelo.ExtNormalizada}");
             await System.IO.File.WriteAllBytesAsync(tmp, bytes);
+            if (item != Seleccionado) return;
             PreviewUrl = new Uri(tmp);
             MensajePreview = "";
         }
@@ -210,12 +213,12 @@ public sealed partial class DocumentosViewModel : ObservableObject
     [RelayCommand]
     private async Task DescargarAsync()
     {
-        if (Seleccionado == null) return;
-        var destino = _dialogos.GuardarComo(Seleccionado.Nombre);
+        if (Seleccionado is not { } item) return;
+        var destino = _dialogos.GuardarComo(item.Nombre);
         if (destino == null) return;
         try
         {
-            var bytes = await ObtenerBytesAsync(Seleccionado);
+            var bytes = await ObtenerBytesAsync(item);
             await System.IO.File.WriteAllBytesAsync(destino, bytes);
         }
         catch (Exception ex) { _dialogos.Error("No se pudo descargar:\n" + ex.Message); }
@@ -224,13 +227,13 @@ public sealed partial class DocumentosViewModel : ObservableObject
     [RelayCommand]
     private async Task AbrirAsync()
     {
-        if (Seleccionado == null) return;
+        if (Seleccionado is not { } item) return;
         try
         {
-            var bytes = await ObtenerBytesAsync(Seleccionado);
+            var bytes = await ObtenerBytesAsync(item);
             // The temp name comes from the document name, so two documents with the same name and
             // extension share one file and the later one wins.
-            var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(Seleccionado.Nombre) + "." + Seleccionado.Modelo.ExtNormalizada);
+            var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(item.Nombre) + "." + item.Modelo.ExtNormalizada);
             await System.IO.File.WriteAllBytesAsync(tmp, bytes);
             // UseShellExecute hands the file to whatever program is registered for its extension.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tmp) { UseShellExecute = true });
@@ -241,11 +244,11 @@ public sealed partial class DocumentosViewModel : ObservableObject
     [RelayCommand]
     private async Task ImprimirAsync()
     {
-        if (Seleccionado == null) return;
+        if (Seleccionado is not { } item) return;
         try
         {
-            var bytes = await ObtenerBytesAsync(Seleccionado);
-            var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(Seleccionado.Nombre) + "." + Seleccionado.Modelo.ExtNormalizada);
+            var bytes = await ObtenerBytesAsync(item);
+            var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(item.Nombre) + "." + item.Modelo.ExtNormalizada);
             await System.IO.File.WriteAllBytesAsync(tmp, bytes);
             // The "print" verb only works for file types whose registered handler offers it;
             // otherwise Process.Start throws and the error dialog shows.
@@ -265,11 +268,11 @@ public sealed partial class DocumentosViewModel : ObservableObject
     [RelayCommand]
     private async Task BorrarAsync()
     {
-        if (Seleccionado == null) return;
-        if (!_dialogos.Confirmar($"¿Borrar el documento «{Seleccionado.Nombre}»?")) return;
+        if (Seleccionado is not { } item) return;
+        if (!_dialogos.Confirmar($"¿Borrar el documento «{item.Nombre}»?")) return;
         try
         {
-            var doc = Seleccionado.Modelo;
+            var doc = item.Modelo;
             // The row is deleted before the blob, so a failed remote delete leaves an orphan file
             // but never a row pointing to a missing file.
             await _repo.BorraDocumentoAsync(doc.Id);
@@ -323,8 +326,7 @@ public sealed partial class DocumentosViewModel : ObservableObject
             if (value.Modelo.EstaEnNube) _ = ResolverUrlAsync(value);
             return;
         }
-        // Also fire-and-forget; a fast reselection can let an older preview finish last and
-        // overwrite the newer one.
+        // Also fire-and-forget; an older preview that finishes last sets nothing.
         _ = MostrarPreviewAsync(value);
     }
 }

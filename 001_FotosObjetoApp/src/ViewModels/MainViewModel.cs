@@ -302,11 +302,14 @@ public sealed partial class MainViewModel : ObservableObject
         {
             OrigenSeleccion = item.Origen;
             // The URL is resolved before the bytes are fetched, so it stays set even if fetching
-            // or decoding the image fails.
-            UrlFoto = await ResolverUrlMostradaAsync(item.Modelo);
+            // or decoding the image fails. A selection made meanwhile wins over this one.
+            var url = await ResolverUrlMostradaAsync(item.Modelo);
+            if (item != Seleccionada) return;
+            UrlFoto = url;
             var bytes = await _imagenes.ObtenerImagenAsync(item.Modelo);
             // The size is taken from the bytes actually fetched for display.
             item.Tamano = bytes.Length;
+            if (item != Seleccionada) return;
             ImagenDetalle = Decodificar(bytes);
         }
         catch (Exception ex)
@@ -343,16 +346,17 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task Borrar()
     {
-        if (Seleccionada is null)
+        if (Seleccionada is not { } foto)
             return;
         // Confirmación obligatoria antes de borrar.
         if (!_dialogos.Confirmar("¿Está seguro que desea borrar esta imagen?"))
             return;
         try
         {
-            // The id is read from the current selection before CargarAsync replaces the items.
-            await _repo.BorraFotoAsync(Seleccionada.Id);
-            _log.Information("Foto {Id} borrada", Seleccionada.Id);
+            // The id is taken from the selection the command started with, before CargarAsync
+            // replaces the items.
+            await _repo.BorraFotoAsync(foto.Id);
+            _log.Information("Foto {Id} borrada", foto.Id);
             await CargarAsync();
         }
         catch (Exception ex)
@@ -382,21 +386,21 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task Descargar()
     {
-        if (Seleccionada is null)
+        if (Seleccionada is not { } foto)
             return;
         // The suggested name is built from the id and the stored extension, for example
         // "foto_42.jpg".
-        var destino = _dialogos.GuardarComo($"foto_{Seleccionada.Id}.{Seleccionada.Modelo.Extension}");
+        var destino = _dialogos.GuardarComo($"foto_{foto.Id}.{foto.Modelo.Extension}");
         // A cancelled dialog returns null and nothing is downloaded.
         if (destino is null)
             return;
         try
         {
-            var bytes = await _imagenes.ObtenerImagenAsync(Seleccionada.Modelo);
+            var bytes = await _imagenes.ObtenerImagenAsync(foto.Modelo);
             // The image is fetched again at download time instead of reusing the detail image, so
             // the file gets the original bytes rather than a re-encoded bitmap.
             await File.WriteAllBytesAsync(destino, bytes);
-            _log.Information("Foto {Id} descargada a {Ruta}", Seleccionada.Id, destino);
+            _log.Information("Foto {Id} descargada a {Ruta}", foto.Id, destino);
             _dialogos.Aviso("Imagen descargada.");
         }
         catch (Exception ex)
@@ -432,19 +436,28 @@ public sealed partial class MainViewModel : ObservableObject
             // GuardaFoto registra la foto con su extensión y devuelve el id recién insertado.
             var id = await _repo.GuardaFotoAsync("1", _launch.Tabla, _launch.Folio, ext);
 
-            var blobs = await _almacenProv.ObtenerAsync();
-            // Ruta lógica: {tabla}/{folio}/{id}.{ext}
-            var clave = $"{_launch.Tabla}/{_launch.Folio}/{id}.{ext}";
+            try
+            {
+                var blobs = await _almacenProv.ObtenerAsync();
+                // Ruta lógica: {tabla}/{folio}/{id}.{ext}
+                var clave = $"{_launch.Tabla}/{_launch.Folio}/{id}.{ext}";
 
-            string locator;
-            // The file stream is closed as soon as the upload finishes, before the database
-            // update.
-            await using (var fs = File.OpenRead(ruta))
-                locator = await blobs.SubirAsync(fs, clave, MimeImagen(ext), "imagenes");
+                string locator;
+                // The file stream is closed as soon as the upload finishes, before the database
+                // update.
+                await using (var fs = File.OpenRead(ruta))
+                    locator = await blobs.SubirAsync(fs, clave, MimeImagen(ext), "imagenes");
 
-            // Guarda el locator que devolvió el almacén.
-            await _repo.ActualizaUrlFotoAsync(id, locator);
-            _log.Information("Foto {Id} almacenada (locator {Locator})", id, locator);
+                // Guarda el locator que devolvió el almacén.
+                await _repo.ActualizaUrlFotoAsync(id, locator);
+                _log.Information("Foto {Id} almacenada (locator {Locator})", id, locator);
+            }
+            catch
+            {
+                // Si falla el almacén, borrar el registro para no dejar una foto sin binario.
+                try { await _repo.BorraFotoAsync(id); } catch { }
+                throw;
+            }
             await CargarAsync();
         }
         catch (Exception ex)
@@ -482,7 +495,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private async Task CargarThumbnailsAsync()
     {
-        foreach (var item in Fotos)
+        // A copy, because a reload started meanwhile (add, delete, mark main) clears Fotos.
+        foreach (var item in Fotos.ToList())
         {
             try
             {
