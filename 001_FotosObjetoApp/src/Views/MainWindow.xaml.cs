@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             // La animación manda sobre el valor local mientras dura; al terminar
             // (FillBehavior.Stop) se libera y el valor local de
             // abajo pasa a ser el vigente — y arranca desde ese ancho la próxima vez.
-            var anim = new System.Windows.Media.Animation.DoubleAnimation(ancho, TimeSpan.FromMilliseconds(160))
+            var anim = new System.Windows.Media.Animation.DoubleAnimation(SidebarBorder.Width, ancho, TimeSpan.FromMilliseconds(160))
             {
                 EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut },
                 FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop
