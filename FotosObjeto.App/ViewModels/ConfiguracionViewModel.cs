@@ -74,8 +74,8 @@ public sealed partial class ConfiguracionViewModel : ObservableObject
         {
             // Builds the store from the unsaved form values, so a connection can be tested before
             // saving.
-            var tienda = AlmacenFactory.Crear(AConfig(), _http, _sqlStore);
-            Mensaje = await tienda.ProbarAsync() ? "Conexión OK." : "No se pudo conectar.";
+            var almacen = AlmacenFactory.Crear(AConfig(), _http, _sqlStore);
+            Mensaje = await almacen.ProbarAsync() ? "Conexión OK." : "No se pudo conectar.";
         }
         catch (AlmacenConfigException ex) { Mensaje = ex.Message; }
     }

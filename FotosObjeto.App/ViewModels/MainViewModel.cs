@@ -226,15 +226,15 @@ public sealed partial class MainViewModel : ObservableObject
             var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
             if (string.IsNullOrWhiteSpace(info))
             {
-                var tag = asm.GetName().Version;
-                return tag is null ? "" : $"v{tag.Major}.{tag.Minor}.{tag.Build}";
+                var version = asm.GetName().Version;
+                return version is null ? "" : $"v{version.Major}.{version.Minor}.{version.Build}";
             }
             // The split is limited to two parts, so only the first '+' separates the version from
             // the build. For example, "2.1.0+a1b2c3" becomes "v2.1.0 · build a1b2c3", and "2.1.0"
             // alone becomes "v2.1.0".
-            var mas = info.Split('+', 2);
-            var semver = mas[0];
-            var commit = mas.Length > 1 ? mas[1] : "";
+            var partes = info.Split('+', 2);
+            var semver = partes[0];
+            var commit = partes.Length > 1 ? partes[1] : "";
             return string.IsNullOrEmpty(commit) ? $"v{semver}" : $"v{semver} · build {commit}";
         }
         catch { return ""; }

@@ -1,4 +1,4 @@
-// FOTOS_OBJETO_CS — Permisos de configuración (Puede_Configurar_Fotos)
+// Permisos de configuración (Puede_Configurar_Fotos)
 using System.Data;
 using Microsoft.Data.SqlClient;
 using FotosObjeto.Core.Config;
@@ -33,6 +33,6 @@ public sealed class SqlPermisos : IPermisos
         await cmd.ExecuteNonQueryAsync(ct);
 
         // A NULL (DBNull) output or any non-bool value counts as no permission.
-        return pPuede.Value is bool brillante && brillante;
+        return pPuede.Value is true;
     }
 }

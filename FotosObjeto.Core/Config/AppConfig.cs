@@ -73,9 +73,9 @@ public sealed class AppConfig : IAppConfig
 
         // Only this one field of the DBF is read; a null or whitespace value falls through to the
         // exception below.
-        var descifrado = LectorDbf.LeerCampoTexto(dbfPath, "server_SQL");
-        if (!string.IsNullOrWhiteSpace(descifrado))
-            return descifrado;
+        var servidor = LectorDbf.LeerCampoTexto(dbfPath, "server_SQL");
+        if (!string.IsNullOrWhiteSpace(servidor))
+            return servidor;
 
         throw new InvalidOperationException(
             "server_SQL vacío en Arranque.dbf.");

@@ -33,7 +33,7 @@ public sealed class SqlDocumentoRepository : IDocumentoRepository
         {
             // An empty or blank location becomes null, so callers test for null rather than for an
             // empty string.
-            var by = (rd["ubicacion_URL"] as string ?? "").Trim();
+            var url = (rd["ubicacion_URL"] as string ?? "").Trim();
             lista.Add(new Documento(
                 Convert.ToInt32(rd["documento"]),
                 (rd["tipo"] as string ?? "").Trim(),
@@ -43,7 +43,7 @@ public sealed class SqlDocumentoRepository : IDocumentoRepository
                 Convert.ToDateTime(rd["fecha_alta"]),
                 (rd["comentarios"] as string ?? "").Trim(),
                 rd["tamano"] is DBNull ? 0 : Convert.ToInt32(rd["tamano"]),
-                by.Length == 0 ? null : by,
+                url.Length == 0 ? null : url,
                 Convert.ToInt32(rd["tiene_archivo"]) == 1));
         }
         return lista;

@@ -28,7 +28,7 @@ public sealed class SqlFotoRepository : IFotoRepository
         while (await rd.ReadAsync(ct))
         {
             // A blank photo URL becomes null, as it does for documents.
-            var by = (rd["URL_foto"] as string ?? "").Trim();
+            var url = (rd["URL_foto"] as string ?? "").Trim();
             lista.Add(new Foto(
                 Convert.ToInt32(rd["foto"]),
                 ((string)rd["extension"]).Trim(),
@@ -36,7 +36,7 @@ public sealed class SqlFotoRepository : IFotoRepository
                 false,
                 Convert.ToDateTime(rd["fecha_registro"]),
                 (rd["descripcion"] as string ?? "").Trim(),
-                by.Length == 0 ? null : by));
+                url.Length == 0 ? null : url));
         }
         return lista;
     }
