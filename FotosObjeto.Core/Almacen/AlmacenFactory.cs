@@ -1,4 +1,4 @@
-// FOTOS_OBJETO_CS — Selección de proveedor de blobs según AlmacenConfig.Proveedor.
+// Selección de proveedor de blobs según AlmacenConfig.Proveedor.
 using FotosObjeto.Core.Data;
 using System.Net.Http;
 using System.Text.Json;

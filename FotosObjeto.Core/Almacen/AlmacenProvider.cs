@@ -1,4 +1,4 @@
-// FOTOS_OBJETO_CS — Construye el IAlmacenBlobs según IParametrosRepository (lee la configuración una sola vez).
+// Construye el IAlmacenBlobs según IParametrosRepository (lee la configuración una sola vez).
 using System.Net.Http;
 using FotosObjeto.Core.Auth;
 using FotosObjeto.Core.Data;

@@ -1,4 +1,4 @@
-// FOTOS_OBJETO_CS — IBlobSqlStore sobre SQL Server (delegación directa a los repositorios).
+// IBlobSqlStore sobre SQL Server (delegación directa a los repositorios).
 using FotosObjeto.Core.Config;
 using FotosObjeto.Core.Data;
 using Microsoft.Data.SqlClient;

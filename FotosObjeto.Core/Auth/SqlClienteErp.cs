@@ -1,4 +1,4 @@
-// FOTOS_OBJETO_CS — Tipo de cliente (Consulta_Tipo_Cliente)
+// Tipo de cliente (Consulta_Tipo_Cliente)
 using Microsoft.Data.SqlClient;
 using FotosObjeto.Core.Config;
 

@@ -1,4 +1,4 @@
-// FOTOS_OBJETO_CS — Caché en disco (LRU por fecha de último acceso)
+// Caché en disco (LRU por fecha de último acceso)
 using System.Security.Cryptography;
 using System.Text;
 
