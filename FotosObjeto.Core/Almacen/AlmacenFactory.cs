@@ -19,9 +19,9 @@ public static class AlmacenFactory
         {
             "SQL" => new SqlAlmacenBlobs(sqlStore),
             "HTTP" when cfg.Http is HttpConfig h && !string.IsNullOrWhiteSpace(h.UrlSubida)
-                        && !string.IsNullOrWhiteSpace(cfg.Http?.Token)
-                => new HttpAlmacenBlobs(http, cfg.Http.UrlSubida, cfg.Http.Token,
-                        cfg.Http.UrlImagenes, cfg.Http.UrlDocumentos,
+                        && !string.IsNullOrWhiteSpace(h.Token)
+                => new HttpAlmacenBlobs(http, h.UrlSubida, h.Token,
+                        h.UrlImagenes, h.UrlDocumentos,
                         prefijoProxy: EsObrovan(tipoCliente) ? PrefijoProxyObrovan : null,
                         lectorSql: new SqlAlmacenBlobs(sqlStore)),
             "HTTP" => throw new AlmacenConfigException("Proveedor HTTP seleccionado, pero falta la URL de subida o el token.", null),
