@@ -23,7 +23,7 @@ public sealed class AlmacenConfig
 
     public HttpConfig? Http { get; init; }
 
-    public static AlmacenConfig Parse(string json)
+    public static AlmacenConfig Parse(string? json)
     {
         // Blank input and the JSON literal null both produce the default SQL provider.
         if (string.IsNullOrWhiteSpace(json)) return new AlmacenConfig { Proveedor = "SQL" };
