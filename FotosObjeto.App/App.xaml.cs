@@ -80,11 +80,11 @@ public partial class App : Application
         // A factory, not an instance: each dialog resolves a fresh transient window, since a
         // closed WPF window cannot be shown again.
         services.AddSingleton<IDialogService>(sp => new DialogService(
-            () => sp.GetRequiredService<Views.AgregarDocumentoWindow>()));
+            () => sp.GetRequiredService<AgregarDocumentoWindow>()));
         services.AddTransient<AgregarDocumentoViewModel>();
-        services.AddTransient<Views.AgregarDocumentoWindow>();
+        services.AddTransient<AgregarDocumentoWindow>();
         services.AddSingleton<IPrintService, PrintService>();
-        services.AddSingleton<Theming.UiStateService>();
+        services.AddSingleton<UiStateService>();
         services.AddSingleton(launch);
         services.AddSingleton<IDocumentoRepository, SqlDocumentoRepository>();
         services.AddSingleton<IParametrosRepository, SqlParametrosRepository>();
@@ -108,12 +108,12 @@ public partial class App : Application
         log.Information("Arranque: tabla={Tabla} folio={Folio}", launch.Tabla, launch.Folio);
 
         // Tema (claro/oscuro) guardado, aplicado antes del primer render
-        var ui = provider.GetRequiredService<Theming.UiStateService>();
-        Theming.ThemeManager.Apply(ui.Load().Theme);
+        var ui = provider.GetRequiredService<UiStateService>();
+        ThemeManager.Apply(ui.Load().Theme);
 
         var vm = provider.GetRequiredService<MainViewModel>();
         // For the same reason, the settings window is resolved anew on every open.
-        var window = new MainWindow(ui, () => provider.GetRequiredService<Views.ConfiguracionWindow>()) { DataContext = vm };
+        var window = new MainWindow(ui, () => provider.GetRequiredService<ConfiguracionWindow>()) { DataContext = vm };
         window.Show();
         _ = vm.CargarAsync();   // fire-and-forget desde el handler de UI del App
         _ = provider.GetRequiredService<UpdateService>().ChequearAsync();   // chequeo silencioso en arranque

@@ -25,8 +25,8 @@ public partial class ConfiguracionWindow : Window
         if (!_temaListo) return;   // no re-aplica mientras se carga el valor guardado
         if (ComboTema.SelectedValue is not string nombre) return;
         // Tags must equal ThemeId member names, or the change is ignored.
-        if (!Enum.TryParse<Theming.ThemeId>(nombre, out var id)) return;
-        Theming.ThemeManager.Apply(id);
+        if (!Enum.TryParse<ThemeId>(nombre, out var id)) return;
+        ThemeManager.Apply(id);
         // Reloads the stored state and replaces only Theme, so other saved fields are kept.
         _ui.Save(_ui.Load() with { Theme = id });
     }
